@@ -188,7 +188,7 @@ namespace NexTexC
 
             ddCaps2 = new DDCaps2();
             ddCaps2.dwCaps1 = DDSCaps.Texture;
-            ddCaps2.dwCaps2 = (DDSCaps2)0;
+            ddCaps2.dwCaps2 = 0;
             ddCaps2.Reserved1 = 0;
             ddCaps2.Reserved2 = 0;
 
